@@ -39,7 +39,7 @@ namespace BossSuperArmor
 
         internal static bool harvesterPhase2;
 
-        internal static void Setup(ConfigFile cfg, System.Collections.Generic.KeyValuePair<string, string[]>[] groups)
+        internal static void Setup(ConfigFile cfg, params System.Collections.Generic.KeyValuePair<string, string[]>[] groups)
         {
             Enabled = cfg.Bind("Stormbound Defenses", "Enabled", true, "Give the major bosses below Stormbound False Son's increased adaptive armor and soft damage cap.");
             SoftCap = cfg.Bind("Stormbound Defenses", "SoftDamageCap", true, "Soft damage cap: damage from a single hit above CapPercent of max HP is reduced.");
