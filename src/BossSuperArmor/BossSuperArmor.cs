@@ -612,9 +612,9 @@ namespace BossSuperArmor
 
                 // Sum of the whole pool the body has right now, so it can be compared with the
                 // remaining allowance.
-                float incoming = __state.preHealth + __state.preShield + __state.preBarrier;
+                float pool = __state.preHealth + __state.preShield + __state.preBarrier;
                 // Make the hit non-lethal when the remaining allowance is smaller than the whole health pool.
-                if (__state.allowed < incoming && (damageInfo.damageType.damageType & DamageType.NonLethal) != DamageType.NonLethal)
+                if (__state.allowed < pool && (damageInfo.damageType.damageType & DamageType.NonLethal) != DamageType.NonLethal)
                 {
                     // NonLethal keeps the boss alive through a hit bigger than the allowance, so
                     // the postfix can still refund the overflow and apply armor.
