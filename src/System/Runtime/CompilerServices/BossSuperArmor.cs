@@ -53,13 +53,13 @@ namespace BossSuperArmor
             EchoHpMult = cfg.Bind("Echo of Providence HP", "HealthMultiplierV2", 4f, "Max HP multiplier for every phase of the Echo of Providence fight (Providence and both worms; not the phase 3 shadow clones). 1 = vanilla.");
             AnimaP2HpMult = cfg.Bind("Anima Harvester Phase 2", "HealthMultiplier", 4f, "Max HP multiplier for the Anima Harvester's second phase. 1 = vanilla.");
             AnimaP2NoHeal = cfg.Bind("Anima Harvester Phase 2", "NoHealing", true, "The second phase cannot recover HP by any means (healing, regen, lifesteal...).");
-            foreach (var gk in groups)
+            foreach (var group in groups)
             {
                 // Spaces are stripped from the group name to form the key. Every body in a group
                 // shares one toggle.
-                var t = cfg.Bind("Stormbound Defenses", "Apply_" + gk.Key.Replace(" ", string.Empty), true, "Apply to " + gk.Key + ".");
+                var t = cfg.Bind("Stormbound Defenses", "Apply_" + group.Key.Replace(" ", string.Empty), true, "Apply to " + group.Key + ".");
                 // If a body name appears in two groups, the later group's toggle wins.
-                foreach (var n in gk.Value) { nameToToggle[n] = t; }
+                foreach (var n in group.Value) { nameToToggle[n] = t; }
             }
         }
 
@@ -179,20 +179,20 @@ namespace BossSuperArmor
         // Body names mapped to the toggle of their boss group.
         private static readonly System.Collections.Generic.Dictionary<string, ConfigEntry<bool>> nameToToggle =
             new System.Collections.Generic.Dictionary<string, ConfigEntry<bool>>(StringComparer.OrdinalIgnoreCase);
-        private static readonly System.Collections.Generic.Dictionary<BodyIndex, ConfigEntry<bool>> idx = new System.Collections.Generic.Dictionary<BodyIndex, ConfigEntry<bool>>();
+        private static readonly System.Collections.Generic.Dictionary<BodyIndex, ConfigEntry<bool>> indexToToggle = new System.Collections.Generic.Dictionary<BodyIndex, ConfigEntry<bool>>();
         private static readonly System.Collections.Generic.HashSet<BodyIndex> checkedIdx = new System.Collections.Generic.HashSet<BodyIndex>();
 
         internal static bool Applies(CharacterBody b)
         {
-            // A bodyIndex of -1 means no catalog entry, so nothing applies.
-            if (!Enabled.Value || !b || (int)b.bodyIndex == -1)
+            // A body with no catalog entry gets nothing.
+            if (!Enabled.Value || !b || b.bodyIndex == BodyIndex.None)
             {
                 return false;
             }
             ConfigEntry<bool> t;
             // The toggle is cached per body index. Its Value is read live, so setting changes
             // apply without a new lookup.
-            if (!idx.TryGetValue(b.bodyIndex, out t))
+            if (!indexToToggle.TryGetValue(b.bodyIndex, out t))
             {
                 // Misses are remembered too, so the name lookup runs at most once per index.
                 if (checkedIdx.Contains(b.bodyIndex))
@@ -205,7 +205,7 @@ namespace BossSuperArmor
                 {
                     return false;
                 }
-                idx[b.bodyIndex] = t;
+                indexToToggle[b.bodyIndex] = t;
             }
             // Player-team bodies are never affected. A body with no team component counts as
             // hostile.
